@@ -111,8 +111,8 @@ namespace ESUSMonitorInstaller {
         }
 
         /// <summary>
-        /// Verifies RSA-PSS with SHA-256, MGF1-SHA256 and a fixed 32-byte salt. Example for a
-        /// 3072-bit modulus: emBits 3071, emLength 384, offset 351.
+        /// Verifies RSA-PSS with SHA-256, MGF1-SHA256 and the longest salt that fits, offset - 1
+        /// bytes. Example for a 3072-bit modulus: emBits 3071, emLength 384, offset 351, salt 350.
         /// </summary>
         private static bool VerifyMaxSaltPss(byte[] payload, byte[] signature) {
             var modulus = Convert.FromBase64String(ReleaseTrust.Modulus);
@@ -127,7 +127,6 @@ namespace ESUSMonitorInstaller {
             }
             var emBits = bits - 1;
             var emLength = (emBits + 7) / 8;
-            var salt = 32;
             var hash = 32;
             var offset = emLength - hash - 1;
             // Signature must be exactly modulus length, and the encoded message needs room for the
@@ -162,17 +161,17 @@ namespace ESUSMonitorInstaller {
             }
             // The 32 bytes before the 0xbc trailer are the hash H; here it seeds MGF1 and is the
             // value the final hash must match.
-            var expectedSalt = new byte[salt];
-            Buffer.BlockCopy(encoded, offset, expectedSalt, 0, salt);
-            var mask = Mgf1(expectedSalt, offset);
+            var expectedHash = new byte[hash];
+            Buffer.BlockCopy(encoded, offset, expectedHash, 0, hash);
+            var mask = Mgf1(expectedHash, offset);
             var block = new byte[offset];
             for (var i = 0; i < offset; i++) {
                 block[i] = (byte)(encoded[i] ^ mask[i]);
             }
             // Clears the top bits again after unmasking, as the encoding leaves them undefined.
             block[0] = (byte)(block[0] & (255 >> unused));
-            // With salt equal to hash length, this check only holds for a single 0x01 byte ahead
-            // of the salt; the preceding padding bytes are not checked.
+            // With the longest salt there is no zero padding: the first byte is the 0x01 separator
+            // ahead of the salt.
             if (block[0] != 1) {
                 return false;
             }
@@ -193,7 +192,7 @@ namespace ESUSMonitorInstaller {
             // occurs.
             var difference = 0;
             for (var i = 0; i < hash; i++) {
-                difference |= finalHash[i] ^ expectedSalt[i];
+                difference |= finalHash[i] ^ expectedHash[i];
             }
             return difference == 0;
         }
